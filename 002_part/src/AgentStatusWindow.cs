@@ -232,7 +232,7 @@ internal sealed class AgentStatusWindow : Form {
 
   private void Tile(string key, string value) { Label label; if (tileValues.TryGetValue(key, out label)) { string text = Present(value); label.Text = text; tooltips.SetToolTip(label, text); } }
 
-  private static void StyleButtons(Control parent) {
+  internal static void StyleButtons(Control parent) {
     foreach (Control child in parent.Controls) {
       Button button = child as Button;
       if (button != null) {

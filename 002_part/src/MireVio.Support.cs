@@ -87,7 +87,7 @@ static partial class SupportDesktop
                 }
                 return;
             }
-            if (modern) await MouseButton(e.Button, false, e.Location);
+            if (modern) await SendButton(e.Button, false, e.Location);
         }
 
         async void MouseClick(object sender, MouseEventArgs e)
@@ -109,7 +109,7 @@ static partial class SupportDesktop
             }
             if (!modern) return;
             screen.Capture = true;
-            await MouseButton(e.Button, true, e.Location);
+            await SendButton(e.Button, true, e.Location);
         }
 
         async void ViewerClosing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -84,7 +84,7 @@ internal static partial class SupportDesktop
         async void shown(object sender, EventArgs e)
         {
             pointerTimer.Start();
-            await Watch();
+            await Connect();
         }
 
         async void closingWindow(object sender, FormClosingEventArgs e)

@@ -82,15 +82,7 @@ internal static partial class SupportDesktop {
             var chatWindowControls = new FlowLayoutPanel {Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4)};
             chatWindowControls.Controls.Add(openClientChat);
             chatTab.Controls.Add(chatWindowControls);
-            openClientChat.Click += async (sender, arguments) => {
-                try {
-                    await api.PostJson(path + "/client-chat/open", ticket, new Dictionary<string, object>());
-                    Status("Opened a secondary chat window on the client PC.");
-                }
-                catch (Exception error) {
-                    Status("Could not open the client chat window: " + error.Message);
-                }
-            };
+            openClientChat.Click += (sender, arguments) => OpenChat();
             var notesControls = new FlowLayoutPanel {Dock = DockStyle.Bottom, AutoSize = true};
             var export = new Button {Text = "Export chat / notes", AutoSize = true}; notesControls.Controls.AddRange(new Control[] {saveNotes, export});
             notesTab.Controls.Add(notes); notesTab.Controls.Add(notesControls);
@@ -121,84 +113,33 @@ internal static partial class SupportDesktop {
                 filesWindow.BringToFront();
             };
             monitors.Enabled = quality.Enabled = tool.Enabled = false;
-            monitors.SelectedIndexChanged += async (s, e) => {
-                if (active && monitors.SelectedIndex >= 0) try { await api.PostJson(path + "/descriptor", ticket, new Dictionary<string, object> {{"settings", new Dictionary<string,object> {{"monitors", monitors.SelectedIndex}}}}); } catch (Exception error) {Status("Could not update session display mode: " + error.Message);};
-            };
-            quality.SelectedIndexChanged += async (s, e) => {
-                if (active && quality.SelectedIndex >= 0) try { await api.PostJson(path + "/descriptor", ticket, new Dictionary<string, object> {{"settings", new Dictionary<string,object> {{"captureMode", quality.SelectedIndex}}}}); } catch (Exception error) {Status("Could not update session display mode: " + error.Message);};
-            };
-            block.CheckedChanged += async (s, e) => {
-                if (active) try { await api.PostJson(path + "/descriptor", ticket, new Dictionary<string, object> {{"settings", new Dictionary<string,object> {{"blockInput", block.Checked}}}}); } catch (Exception error) {Status("Could not update input blocking: " + error.Message);};
-            };
-            cycle.Click += async (s, e) => { try { await api.PostJson(path + "/cycle-monitor", ticket, new Dictionary<string, object>()); Status("Monitor switch requested."); } catch (Exception error) {Status("Monitor switch failed: " + error.Message);} };
-            clear.Click += async (s, e) => { try { await api.PostJson(path + "/annotations/clear", ticket, new Dictionary<string, object>()); screen.CommitAnnotations(null); Status("Drawings cleared."); } catch (Exception error) {Status("Clear failed: " + error.Message);} };
-            sendChat.Click += async (s, e) => {
-                if (message.Text.Length == 0) return;
-                var text = message.Text; message.Clear(); try { var response = await api.PostJson(path + "/chat", ticket, new Dictionary<string, object> {{"text", text}}); Append(Field(response, "speaker", "Technician"), text); } catch (Exception error) {Status("Chat failed: " + error.Message);}
-            };
+            monitors.SelectedIndexChanged += MonitorChanged;
+            quality.SelectedIndexChanged += QualityChanged;
+            block.CheckedChanged += BlockInputChanged;
+            cycle.Click += NextStep;
+            clear.Click += ClearAnnotations;
+            sendChat.Click += SendMessage;
             message.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; sendChat.PerformClick(); } };
-            saveNotes.Click += async (s, e) => { try { await api.PostJson(path + "/notes", ticket, new Dictionary<string, object> {{"text", notes.Text}}); Status("Technician notes saved for this session."); } catch (Exception error) {Status("Notes were not saved: " + error.Message);} };
+            saveNotes.Click += SaveNotes;
             export.Click += (s, e) => {
                 using (var dialog = new SaveFileDialog {Filter = "Text file|*.txt", FileName = "MireVio-support-notes.txt"}) if (dialog.ShowDialog(this) == DialogResult.OK) File.WriteAllText(dialog.FileName, "MireVio support session\r\n\r\nChat\r\n" + savedChat + "\r\nNotes\r\n" + notes.Text, Encoding.UTF8);
             };
-            tool.SelectedIndexChanged += async (s, e) => { if (active && tool.SelectedIndex >= 0 && tool.SelectedIndex < 4) try { await api.PostJson(path + "/descriptor", ticket, new Dictionary<string, object> {{"settings", new Dictionary<string,object> {{"annotationTool", tool.SelectedIndex}, {"selectedColour", drawingColour.SelectedIndex}, {"numberSteps", numberSteps.Checked}}}}); } catch (Exception error) {Status("Could not update drawing setting: " + error.Message);} };
             screen.MouseMove += (s, e) => {
-                if (active && modern && drawStart.HasValue) { screen.SetPreview(Shape(drawStart.Value, e.Location)); return; }
+                if (active && modern && drawStart.HasValue) { screen.SetPreview(Shape(drawStart.Value, e.Location)); sendPreview(); return; }
                 if (active && modern && tool.SelectedIndex == 0 && input.Checked && screen.FrameBounds.Contains(e.Location)) latestMove = e.Location;
             };
-            screen.MouseDown += async (s, e) => {
-                if (e.Button == MouseButtons.Middle) { screen.Focus(); try { await api.PostJson(path + "/focus-window", ticket, Position(e, true)); Status("Local window focused."); } catch (Exception error) { Status("Could not focus the local window: " + error.Message); } return; }
-                if (!active || !modern) return;
-                if (tool.SelectedIndex > 0 && screen.FrameBounds.Contains(e.Location)) { drawStart = e.Location; drawKind = tool.SelectedIndex == 1 ? "highlight" : (tool.SelectedIndex == 2 ? "circle" : "arrow"); screen.SetPreview(Shape(e.Location, e.Location)); return; }
-                if (!input.Checked || !screen.FrameBounds.Contains(e.Location)) return;
-                string action = e.Button == MouseButtons.Right ? "rightclick" : (e.Clicks == 2 ? "doubleclick" : "click");
-                try { await api.PostJson(path + "/input", ticket, Position(e, action == "doubleclick")); } catch (Exception error) {Status("Click failed: " + error.Message);}
-            };
-            screen.MouseUp += async (s, e) => {
-                if (!active || !modern || !drawStart.HasValue) return;
-                var from = drawStart.Value; drawStart = null; var shape = Shape(from, e.Location); screen.SetPreview(null);
-                if (screen.Adjust(shape) == null) { Status("Choose a point on the shared screen."); return; }
-                try { var response = await api.PostJson(path + "/annotations/shape", ticket, shape); screen.CommitAnnotations(response); }
-                catch (Exception error) {Status("Drawing was not shared: " + error.Message);}
-            };
-            screen.MouseClick += async (s, e) => {
-                if (!active || !modern || tool.SelectedIndex != 0 || !numberSteps.Checked) return;
-                var point = screen.Adjust(Position(e)); if (point == null) return;
-                var marker = Marker(point.Value.X, point.Value.Y, "number");
-                try { var response = await api.PostJson(path + "/annotations/add", ticket, marker); screen.CommitAnnotations(response); }
-                catch (Exception error) {Status("Numbered marker was not shared: " + error.Message);}
-            };
-            screen.MouseWheel += async (s, e) => {
-                if (!active || !modern || tool.SelectedIndex != 0 || !input.Checked || !screen.FrameBounds.Contains(e.Location)) return;
-                var body = Position(e); body["deltaY"] = e.Delta;
-                try { await api.PostJson(path + "/input", ticket, body); } catch (Exception error) {Status("Scroll failed: " + error.Message);}
-            };
-            screen.KeyPress += async (s, e) => {
-                if (!active || !modern || tool.SelectedIndex != 0 || !input.Checked || e.KeyChar == '\0') return;
-                try { await api.PostJson(path + "/input", ticket, new Dictionary<string, object> {{"type","text"}, {"text", e.KeyChar.ToString()}}); e.Handled = true; }
-                catch (Exception error) {Status("Text entry failed: " + error.Message);}
-            };
-            screen.KeyDown += async (s, e) => {
-                if (!active || !modern || tool.SelectedIndex != 0 || !input.Checked || IsModifier(e.KeyCode)) return;
-                try { await api.PostJson(path + "/input", ticket, new Dictionary<string, object> {{"type","key"}, {"key", Web(e)}}); e.SuppressKeyPress = true; e.Handled = true; }
-                catch (Exception error) {Status("Keyboard input failed: " + error.Message);}
-            };
-            Deactivate += async (s, e) => { if (!active || !moved) return; moved = false; try { await api.PostJson(path + "/input", ticket, new Dictionary<string, object> {{"type","mouseup"}}); } catch {} };
-            input.CheckedChanged += async (s, e) => {
-                moved = false; latestMove = null; try { await api.PostJson(path + "/input", ticket, new Dictionary<string, object> {{"type","mouseup"}}); } catch {}
-                try { await api.PostJson(path + "/descriptor", ticket, new Dictionary<string, object> {{"settings", new Dictionary<string,object> {{"allowInput", input.Checked}}}}); } catch (Exception error) {Status("Could not update input permission: " + error.Message);}
-            };
-            pointerTimer.Tick += async (sender, arguments) => {
-                if (latestMove == null || moving || (DateTime.UtcNow - lastMove).TotalMilliseconds < 33) return;
-                var point = latestMove.Value; latestMove = null; moving = true;
-                try { await api.PostJson(path + "/input", ticket, new Dictionary<string, object> {{"type","movefast"}, {"x", point.X}, {"y", point.Y}}); lastMove = DateTime.UtcNow; moved = true; }
-                catch (Exception movementError) { try { var response = await api.PostJson(path + "/input", ticket, Position(new MouseEventArgs(MouseButtons.None, 0, point.X, point.Y, 0))); lastMove = DateTime.UtcNow; moved = ((response as Dictionary<string, object>) != null && Field(response, "accepted","False") == "True"); } catch (Exception error) { Status("Pointer movement failed: " + (movementError.Message.Contains("draw") ? error.Message : movementError.Message)); latestMove = null; } }
-                finally { moving = false; }
-            };
-            Shown += async (sender, arguments) => await Download();
-            FormClosing += async (s, e) => {
-                if (end.Tag != null) return; e.Cancel = true; end.Enabled = false; await End("host ended from the viewer");
-            };
+            screen.MouseDown += MouseDownDrawing;
+            screen.MouseUp += MouseUpDrawing;
+            screen.MouseClick += MouseClick;
+            screen.MouseWheel += wheel;
+            screen.KeyPress += keyPress;
+            screen.KeyDown += keyDown;
+            Deactivate += leave;
+            input.CheckedChanged += inputChanged;
+            pointerTimer.Tick += flushMove;
+            Shown += shown;
+            FormClosing += ViewerClosing;
+            FormClosing += closingWindow;
             FormClosed += (s, e) => { life.Cancel(); pointerTimer.Stop(); pointerTimer.Dispose(); if (filesWindow != null) filesWindow.Dispose(); hints.Dispose(); api.Dispose(); screen.Replace(null); };
         }
     }

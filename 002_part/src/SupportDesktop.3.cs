@@ -31,17 +31,6 @@ internal static partial class SupportDesktop
             return shape;
         }
 
-        private async Task CancelDrawing()
-        {
-            try
-            {
-                await api.Post("/drawing/cancel", new Dictionary<string, object> { { "revision", frameRevision } });
-                screen.ClearPreview();
-                nextStep = 1;
-            }
-            catch (Exception exception) { screen.Status = "Session error: " + exception.Message; }
-        }
-
         private PointF Coordinates(Point point)
         {
             Rectangle bounds = screen.FrameBounds;
@@ -50,58 +39,13 @@ internal static partial class SupportDesktop
                 (float)Math.Max(0, Math.Min(1, (double)(point.Y - bounds.Top) / Math.Max(1, bounds.Height - 1))));
         }
 
-        private async Task MouseButton(MouseButtons button, bool down, Point position)
-        {
-            if (!active || modern || !input.Checked || !screen.FrameBounds.Contains(position)) return;
-            try
-            {
-                var payload = Pointer(position);
-                payload["button"] = button == MouseButtons.Right ? "right" : button == MouseButtons.Middle ? "middle" : "left";
-                payload["down"] = down;
-                await api.Post("/input", payload);
-            }
-            catch (Exception exception) { screen.Status = "Input error: " + exception.Message; }
-        }
-
-        private async Task QueueInput(Dictionary<string, object> payload)
-        {
-            try { await api.Post("/input", payload); }
-            catch (Exception exception) { screen.Status = "Input error: " + exception.Message; }
-        }
-
         private async Task Change(object settings)
         {
             try
             {
-                await api.Post("/settings", settings);
+                await StartSettings(settings);
             }
             catch (Exception exception) { screen.Status = "Setting not accepted: " + exception.Message; }
-        }
-
-        private async Task Watch()
-        {
-            while (active && !closing)
-            {
-                try
-                {
-                    screen.ShowImage((await api.Poll()).ToArray());
-                    await Task.Delay(80, life.Token);
-                }
-                catch (TaskCanceledException) { return; }
-                catch (Exception exception)
-                {
-                    screen.Replace(null);
-                    screen.Status = api.ExpiredMessage ?? (closing ? "Session closed." : "Connection paused: " + exception.Message);
-                    active = false;
-                    if (closing) return;
-                    Control traffic = new Label { Text = "Session paused. The screen will return when the beacon is back.", Dock = DockStyle.Top, Height = 38, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(Font, FontStyle.Bold), BackColor = Color.MistyRose, Margin = new Padding(0) };
-                    traffic.Padding = new Padding(12, 0, 0, 0);
-                    Controls.Add(traffic);
-                    await Task.Delay(2500);
-                    try { await api.Reconnect(); active = true; traffic.Dispose(); screen.Status = ""; }
-                    catch { if (!closing) { screen.Status = api.ExpiredMessage == null ? "Still trying to reconnect..." : api.ExpiredMessage; return; } }
-                }
-            }
         }
 
         private Control FilePage()
@@ -116,45 +60,23 @@ internal static partial class SupportDesktop
             sourcePath.Dock = DockStyle.Top; topControls.Controls.Add(sourcePath);
             topControls.Controls.Add(new Label { Text = "Destination / current folder on client (relative path)", AutoSize = true, Margin = new Padding(3, 10, 3, 3) });
             remoteFolder.Dock = DockStyle.Top; topControls.Controls.Add(remoteFolder);
-            Action<string, Func<Task>> add = (text, action) => { var button = new Button { Text = text, AutoSize = true }; button.Click += async (s, e) => await action(); fileButtons.Controls.Add(button); };
-            add("Open file workspace", () => Watch());
+            Action<string, Func<Task>> add = (text, action) => { var button = new Button { Text = text, AutoSize = true }; button.Click += FileAction(action); fileButtons.Controls.Add(button); };
+            add("Open file workspace", () => FileOpen());
             add("Choose file...", () => { using (var dialog = new OpenFileDialog()) { if (dialog.ShowDialog(this) == DialogResult.OK) { sourcePath.Text = dialog.FileName; sourceIsFolder = false; } } return Task.FromResult(0); });
             add("Choose folder...", () => { using (var dialog = new FolderBrowserDialog { Description = "Choose the source folder to upload" }) { if (dialog.ShowDialog(this) == DialogResult.OK) { sourcePath.Text = dialog.SelectedPath; sourceIsFolder = true; } } return Task.FromResult(0); });
-            add("Upload", () => UploadSelection());
+            add("Upload", () => UploadFiles());
             add("Refresh folder", () => ListFiles());
-            add("Up", async () => { await FileJob(new { operation = "list", path = RemotePath("..") }); await ListFiles(); });
-            add("Copy...", () => RemoteOperation("copy"));
-            add("Move...", () => RemoteOperation("move"));
-            add("Recycle...", () => RemoteOperation("delete"));
-            add("Close workspace", async () => { await FileJob(new { operation = "close" }); fileList.Rows.Clear(); FilesWindowChanged(false); fileStatus.Text = "Workspace closed."; });
-            fileList.CellDoubleClick += async (s, e) => { if (e.RowIndex < 0 || fileList.Rows[e.RowIndex].Tag == null) return; var entry = (Dictionary<string, object>)fileList.Rows[e.RowIndex].Tag; if ((bool)entry["isDirectory"]) { remoteFolder.Text = Relative(remoteFolder.Text, entry["name"].ToString()); await ListFiles(); } };
+            add("Up", () => FileUp());
+            add("Copy...", () => FileOp("copy"));
+            add("Move...", () => FileOp("move"));
+            add("Recycle...", () => FileOp("delete"));
+            add("Close workspace", () => FileClose());
+            fileList.CellDoubleClick += List;
             var cancel = new Button { Text = "Cancel upload", Dock = DockStyle.Bottom, AutoSize = true }; cancel.Click += (s, e) => { cancelUpload = true; fileStatus.Text = "Cancelling after the current chunk; completed files remain in the workspace."; };
             page.Controls.Add(fileList); page.Controls.Add(fileStatus); page.Controls.Add(cancel); page.Controls.Add(fileButtons); page.Controls.Add(topControls);
             return page;
         }
         private static string Relative(string folder, string name) { return string.IsNullOrWhiteSpace(folder) ? name : folder.Trim('/') + "/" + name; }
-
-        private async Task<Dictionary<string, object>> FileJob(object body)
-        {
-            Dictionary<string, object> response = await api.Post("/files", body);
-            if (response != null && response.ContainsKey("error")) throw new InvalidOperationException((string)response["error"]);
-            return response;
-        }
-
-        private async Task ListFiles()
-        {
-            var response = await FileJob(new { operation = "list", path = string.IsNullOrWhiteSpace(remoteFolder.Text) ? null : remoteFolder.Text });
-            fileList.Rows.Clear();
-            FilesWindowChanged(true);
-            if (response != null && response.ContainsKey("entries"))
-                foreach (var entry in (object[])response["entries"])
-                {
-                    var item = (Dictionary<string, object>)entry;
-                    int row = fileList.Rows.Add(item["name"], (bool)item["isDirectory"] ? "folder" : "file", item["size"]);
-                    fileList.Rows[row].Tag = item;
-                }
-            fileStatus.Text = response != null && response.ContainsKey("path") ? "Client path: " + response["path"] : "";
-        }
 
         private async Task UploadSelection()
         {
@@ -218,23 +140,6 @@ internal static partial class SupportDesktop
                 ? FormWindowState.Normal : FormWindowState.Maximized;
         }
 
-        private async void fs(object s, EventArgs e)
-        {
-            try
-            {
-                screen.Status = "Downloading expert select from this PC...";
-                ExpertCapabilities local = ExpertCapabilities.Capture();
-                screen.Status = local.NativeAvailable ? "Confirmed. Native Select should open shortly..." : "Confirmed. MireVio Select should open shortly...";
-                var payload = new Dictionary<string, object>(local.Payload());
-                payload["action"] = "open"; payload["sessionId"] = api.SessionIdForDesktop;
-                await api.Post("/expert-select", payload);
-                screen.Status = api.ExpiredMessage != null
-                    ? api.ExpiredMessage
-                    : (local.NativeAvailable ? "Native Select is open; waiting for acknowledgement..." : "MireVio Select is open; waiting for acknowledgement...");
-            }
-            catch (Exception exception) { screen.Status = "Could not start expert select on the client PC: " + exception.Message; }
-        }
-
         private void ft(object s, EventArgs e)
         {
             if (filesWindow == null)
@@ -246,11 +151,6 @@ internal static partial class SupportDesktop
             }
             filesWindow.Show(this); filesWindow.BringToFront();
         }
-        private async void fu(object s, EventArgs e)
-        {
-            try { await ChatAsync("Client", "Client asked for help", ""); } catch (Exception ex) { screen.Status = ex.Message; }
-        }
-
         private async void fv(object s, EventArgs e)
         {
             if (sendChat.Text != "Send" || string.IsNullOrWhiteSpace(notes.Text)) return;
@@ -260,16 +160,6 @@ internal static partial class SupportDesktop
         private async void fw(object s, EventArgs e)
         {
             try { await Change(new Dictionary<string, object> { { "drawingMode", !modern } }); } catch (Exception ex) { screen.Status = ex.Message; }
-        }
-
-        private async void fx(object s, EventArgs e)
-        {
-            try { await ObserverAsync(true); } catch (Exception ex) { screen.Status = ex.Message; }
-        }
-
-        private async void fy(object s, EventArgs e)
-        {
-            try { await ObserverAsync(false); } catch (Exception ex) { screen.Status = ex.Message; }
         }
 
         private async void fz(object s, EventArgs e)
@@ -284,22 +174,6 @@ internal static partial class SupportDesktop
             if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; sendChat.PerformClick(); }
         }
 
-        private async void gb(object s, EventArgs e)
-        {
-            try
-            {
-                if (!(await api.Get())["controlEnabled"].Equals(true))
-                {
-                    screen.Status = "The client is still viewing only. A direct file transfer needs the client's explicit control approval.";
-                    return;
-                }
-                await FileJob(new { operation = "list", path = "." }); FilesWindowChanged(true);
-                ft(s, e);
-                if (fileList.Rows.Count == 0) await ListFiles();
-            }
-            catch (Exception ex) { screen.Status = ex.Message; }
-        }
-
         private void gc(object s, EventArgs e)
         {
             using (var dialog = new SaveFileDialog { Filter = "Text file|*.txt", FileName = "MireVio-support-notes.txt" })
@@ -307,19 +181,6 @@ internal static partial class SupportDesktop
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 File.WriteAllText(dialog.FileName, "MireVio support session\r\n\r\nChat\r\n" + savedChat + "\r\nNotes\r\n" + notes.Text, Encoding.UTF8);
             }
-        }
-
-        private async void gd(object s, EventArgs e)
-        {
-            try
-            {
-                Dictionary<string,object> session = new Dictionary<string,object>(Support.UnprotectSession(File.ReadAllText(path)));
-                session["sessionId"] = api.SessionIdForDesktop;
-                session["technicianName"] = notes.Text.Trim();
-                Support.ProtectSession(session, path);
-                screen.Status = "Name saved. It will appear on the next check-in.";
-            }
-            catch (Exception exception) { screen.Status = exception.Message; }
         }
 
         private void ge(object s, MouseEventArgs e)
@@ -333,29 +194,6 @@ internal static partial class SupportDesktop
             if (active && modern && tool.SelectedIndex > 0 && e.Button == MouseButtons.Left) drawStart = e.Location;
         }
 
-        private async void gg(object s, MouseEventArgs e)
-        {
-            if (active && modern && tool.SelectedIndex > 0 && drawStart.HasValue)
-            {
-                Point start = drawStart.Value; drawStart = null;
-                try
-                {
-                    if (tool.SelectedIndex == 4)
-                    {
-                        await api.Post("/drawing/begin", new Dictionary<string,object>{ {"revision", frameRevision}, {"type", numberSteps.Checked ? "step" : "text"}, {"color", drawingColour.SelectedIndex}, {"x", Coordinates(e.Location).X}, {"y", Coordinates(e.Location).Y}, {"number", numberSteps.Checked ? nextStep++ : 0}});
-                        screen.SetPreview(null); screen.Status = "Type annotation, then press Enter. Esc cancels.";
-                        return;
-                    }
-                    await api.Post("/drawing", Shape(start, e.Location));
-                    screen.SetPreview(null);
-                }
-                catch (Exception exception) { screen.Status = "Annotation error: " + exception.Message; }
-            }
-        }
-
-        private async void gh(object s, MouseEventArgs e) { await MouseButton(e.Button, true, e.Location); }
-        private async void gi(object s, MouseEventArgs e) { await MouseButton(e.Button, false, e.Location); }
-
         private async void gj(object s, KeyPressEventArgs e)
         {
             if (!active || (modern && tool.SelectedIndex > 0)) return;
@@ -364,28 +202,6 @@ internal static partial class SupportDesktop
                 catch (Exception exception) { screen.Status = exception.Message; }
         }
 
-        private async void gk(object s, KeyEventArgs e)
-        {
-            try
-            {
-                if (modern && tool.SelectedIndex == 4 && (e.KeyCode == Keys.Return || e.KeyCode == Keys.Escape))
-                {
-                    await api.Post("/drawing/caption", new Dictionary<string,object>{ { "cancel", e.KeyCode == Keys.Escape } }); e.SuppressKeyPress = true; return;
-                }
-                if (!active || (modern && tool.SelectedIndex > 0)) return;
-                string name = null;
-                switch (e.KeyCode) { case Keys.Back: name = "backspace"; break; case Keys.Enter: name = "enter"; break; case Keys.Tab: name = "tab"; break; case Keys.Escape: name = "escape"; break; }
-                if (name != null) { e.SuppressKeyPress = true; await QueueInput(new Dictionary<string, object> { { "action", "key" }, { "key", name } }); }
-            }
-            catch (Exception exception) { screen.Status = exception.Message; }
-        }
-
-        private async void gl(object s, EventArgs e)
-        {
-            if (active && api != null) await api.Post("/session/resync", null);
-        }
-
-        private async void gm(object s, EventArgs e) { if (active && modern) { await ClearAnnotations(); screen.ClearPreview(); } }
         private async void gn(object s, EventArgs e)
         {
             if (active && modern)
@@ -402,16 +218,6 @@ internal static partial class SupportDesktop
         }
 
         private void go(object s, EventArgs e) { bool enabled = input.Checked; hints.SetToolTip(screen, enabled ? "The client sees your pointer and annotations." : "Pointer hidden; click Control this screen to take the mouse. Press Ctrl+Alt+End to release."); }
-        private void gp(object s, EventArgs e) { screen.Selection = null; screen.SelectionSet = null; screen.ClearPreview(); }
-
-        private async void gq(object s, FormClosingEventArgs e)
-        {
-            if (closing || api == null) return;
-            closing = true;
-            try { await api.Post("/session/close"); closing = true; screen.Replace(null); screen.Status = "Session closed. Closing window..."; await Task.Delay(1200); }
-            catch (Exception) { screen.Status = "Could not notify the client; closing anyway."; screen.ShowImage(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8AARAAC/wH+33t2XwAAAABJRU5ErkJggg==")); await Task.Delay(800); }
-            finally { life.Cancel(); active = false; }
-        }
 
         private void gr(object s, FormClosedEventArgs e)
         {

@@ -46,7 +46,7 @@ internal static partial class SupportDesktop
             var data = await FileJob(new { operation = "list", path = remoteFolder.Text });
             fileList.Rows.Clear();
             foreach (Dictionary<string, object> entry in Items(data, "entries"))
-                fileList.Rows.Add(Field(entry, "name"), Field(entry, "kind"), Number(entry, "size", 0));
+                fileList.Rows.Add(Field(entry, "name"), Field(entry, "type"), Number(entry, "size", 0));
             fileStatus.Text = "Client workspace: " + Field(data, "folder") + ". " + fileList.Rows.Count + " entries. Uploads never overwrite existing files.";
         }
         private async Task UploadFiles()

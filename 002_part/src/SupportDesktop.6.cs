@@ -78,7 +78,7 @@ static partial class SupportDesktop
    if(operation=="upload-start")
    {
     if(upload!=null)throw new IOException("Finish or cancel the current upload first.");
-    string id=Field(job,"upload");Guid guid;if(!Guid.TryParseExact(id,"D",out guid))throw new IOException("Invalid upload ID.");long size=Number(job,"size");string hash=Field(job,"sha256");
+    string id=Field(job,"uploadId");Guid guid;if(!Guid.TryParseExact(id,"D",out guid))throw new IOException("Invalid upload ID.");long size=Number(job,"size");string hash=Field(job,"sha256");
     if(size<0||size>MaxFile||!Regex.IsMatch(hash,"^[a-f0-9]{64}$"))throw new IOException("Invalid file size or digest.");
     string final=Resolve(Field(job,"path"));if(File.Exists(final)||Directory.Exists(final))throw new IOException("Destination exists. Choose another name; uploads never overwrite files.");
     if(!Directory.Exists(Path.GetDirectoryName(final)))throw new IOException("Destination folder does not exist.");
@@ -86,7 +86,7 @@ static partial class SupportDesktop
    }
    if(operation=="upload-chunk"||operation=="upload-commit")
    {
-    if(upload==null||Field(job,"upload")!=uploadId)throw new IOException("The upload is not active.");
+    if(upload==null||Field(job,"uploadId")!=uploadId)throw new IOException("The upload is not active.");
     if(operation=="upload-chunk")
     {
      byte[] bytes=Convert.FromBase64String(Field(job,"data"));if(bytes.Length>32768||Number(job,"offset")!=upload.Length||upload.Length+bytes.Length>uploadSize)throw new IOException("Invalid upload chunk or offset.");
