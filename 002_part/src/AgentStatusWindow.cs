@@ -137,11 +137,11 @@ internal sealed class AgentStatusWindow : Form {
     refresh.Click += async delegate { await RefreshLocal(); };
     attended.CheckedChanged += delegate { if (binding) return; try { setAttended(attended.Checked); } catch (IOException) { MessageBox.Show(this, "Could not save the attended support preference.", Text); } catch (UnauthorizedAccessException) { MessageBox.Show(this, "Could not save the attended support preference.", Text); } RefreshStatus(); };
     unattended.CheckedChanged += delegate {
-      if (binding || setUnattended == null) return;
+      bool wanted = unattended.Checked; if (binding || setUnattended == null) return;
       if (unattended.Checked && MessageBox.Show(this, "Allow authorised support administrators to connect without a per-session approval prompt while this Windows desktop is signed in? Sessions remain visible, last up to 15 minutes, and stop at lock or sign-out. This does not grant local input blocking, access to UAC, or the Windows sign-in screen. You can disable this setting at any time.", "MireVio - Pre-authorised Access", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) {
         binding = true; unattended.Checked = false; binding = false; return;
       }
-      try { setUnattended(unattended.Checked); } catch { MessageBox.Show(this, "Could not save the pre-authorised access preference.", Text); }
+      try { setUnattended(wanted); } catch { MessageBox.Show(this, "Could not save the pre-authorised access preference.", Text); }
       RefreshStatus();
     };
     timer.Tick += async delegate {
@@ -189,22 +189,22 @@ internal sealed class AgentStatusWindow : Form {
   }
 
   private static void ReflowTiles(FlowLayoutPanel panel) {
-    int spacing = Math.Max(10, (int)(10 * panel.DeviceDpi / 96F));
+    int spacing = Math.Max(10, (int)(10 * SupportTheme.Dpi(panel) / 96F));
     int available = Math.Max(200, panel.ClientSize.Width - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
     bool operatingSystem = panel.Controls.Count == 4 && Convert.ToString(panel.Controls[0].Tag) == "IPv6";
     if (operatingSystem) {
-      int ipCardWidth = Math.Max(260, (int)(280 * panel.DeviceDpi / 96F));
+      int ipCardWidth = Math.Max(260, (int)(280 * SupportTheme.Dpi(panel) / 96F));
       foreach (Control card in panel.Controls) foreach (Control child in card.Controls) {
         Label label = child as Label;
         if (label != null && !label.AutoSize) foreach (string row in label.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-          ipCardWidth = Math.Max(ipCardWidth, TextRenderer.MeasureText(row, label.Font).Width + Math.Max(24, (int)(28 * panel.DeviceDpi / 96F)));
+          ipCardWidth = Math.Max(ipCardWidth, TextRenderer.MeasureText(row, label.Font).Width + Math.Max(24, (int)(28 * SupportTheme.Dpi(panel) / 96F)));
       }
       int columns = available >= 2 * (ipCardWidth + spacing) ? 2 : 1;
       int count = 0;
       foreach (Control card in panel.Controls) { card.Width = Math.Max(180, Math.Min(ipCardWidth, available / columns - spacing)); panel.SetFlowBreak(card, (++count) % columns == 0); }
       return;
     }
-    int preferred = Math.Max(260, (int)(260 * panel.DeviceDpi / 96F));
+    int preferred = Math.Max(260, (int)(260 * SupportTheme.Dpi(panel) / 96F));
     int many = Math.Max(1, available / preferred);
     foreach (Control card in panel.Controls) {
       string id = Convert.ToString(card.Tag);

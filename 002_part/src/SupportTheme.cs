@@ -14,5 +14,11 @@ internal static class SupportTheme
         return header;
     }
 
+    // The control's screen DPI; Control.DeviceDpi is missing from Mono's Windows Forms.
+    internal static int Dpi(Control control)
+    {
+        using (Graphics graphics = control.CreateGraphics()) return (int)graphics.DpiX;
+    }
+
     internal static void Apply(Control control) { AgentStatusWindow.StyleButtons(control); }
 }
