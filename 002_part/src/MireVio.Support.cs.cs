@@ -220,6 +220,7 @@ static partial class SupportDesktop {
 			Shown+=delegate{watchdog.Start();};FormClosing+=delegate{if(closing)return;closing=true;life.Cancel();watchdog.Stop();ReleaseBlock();NativeInput.ReleaseAll();if(desktopHook!=IntPtr.Zero){NativeInput.StopWatch(desktopHook);desktopHook=IntPtr.Zero;}if(displayChanged!=null)Microsoft.Win32.SystemEvents.DisplaySettingsChanged-=displayChanged;overlay.Close();};
 			FormClosed+=delegate{if(clientChat!=null&&!clientChat.IsDisposed){clientChat.EndSession();clientChat.Dispose();}watchdog.Dispose();overlay.Dispose();life.Dispose();};
 			RefreshLabel();
+			Shown+=async delegate{await Share();};
 		}
 		private bool CanRun(){return !closing&&!parent.HasExited&&AttendedEnabled&&(!unattended||UnattendedEnabled)&&NativeInput.DefaultDesktop();}
 		private void RefreshLabel(){status.Text="Sharing with "+who+(unattended?" - pre-authorised signed-in desktop":"")+"\r\n"+(blocked?"LOCAL INPUT BLOCKED - press Ctrl+Alt+Del to release and stop sharing.":"Local input available. Stop sharing at any time.")+(!string.IsNullOrEmpty(blockError)?" "+blockError:"");}

@@ -7,6 +7,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -136,6 +138,38 @@ internal static partial class SupportDesktop
         return d != null && d.TryGetValue(key, out value) && value is IEnumerable && !(value is string) ? ((IEnumerable)value).Cast<object>().ToArray() : new object[0];
     }
 
+    // The client side of one support session, started by the agent with the request the server handed it.
+    private static int Support(Dictionary<string, object> request)
+    {
+        bool unattended = Flag(request, "unattended"), control = Field(request, "mode") == "control";
+        string technician = Field(request, "technician"), path = SessionPath(Field(request, "session"));
+        string active = Path.Combine(DataDirectory, "active-support.json");
+        using (SessionClient api = new SessionClient(Field(request, "endpoint"), Flag(request, "lab"), Field(request, "token")))
+        {
+            bool allowed = unattended ? UnattendedEnabled : AttendedEnabled && MessageBox.Show(technician + " asks to " + (control ? "view and control" : "view") + " your screen. Allow this support session?",
+                "MireVio - Remote support request", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+            if (!allowed)
+            {
+                Task.Run(() => api.Send(path + "/decline", new { }, CancellationToken.None)).Wait();
+                return 0;
+            }
+            Task.Run(() => api.Send(path + "/accept", new { }, CancellationToken.None)).Wait();
+            HostWindow window;
+            try
+            {
+                File.WriteAllText(active, new JavaScriptSerializer().Serialize(new { processId = Process.GetCurrentProcess().Id, technician }));
+                using (Process parent = Process.GetProcessById((int)Number(request, "parent")))
+                    Application.Run(window = new HostWindow(api, path, parent, technician, control, unattended, !unattended));
+            }
+            finally
+            {
+                try { Task.Run(() => api.Send(path + "/end", new { }, CancellationToken.None)).Wait(); } catch (AggregateException) { }
+                File.Delete(active);
+            }
+            return window.Failed ? 1 : 0;
+        }
+    }
+
     [STAThread]
     internal static int Main(string[] args)
     {
@@ -146,6 +180,7 @@ internal static partial class SupportDesktop
             Application.Run(new ViewerWindow(ReadFile(args[1])));
             return 0;
         }
+        if (args.Length == 2 && args[0] == "--support") return Support(ReadFile(args[1]));
         AgentTray tray = new AgentTray(Path.Combine(DataDirectory, "config.json"));
         Application.Run(tray);
         if (tray.RestartAfterUpdate) Process.Start(Application.ExecutablePath);

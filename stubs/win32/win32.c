@@ -1,6 +1,6 @@
 /* Stand-in for the Windows entry points MireVio's DllImports call (user32, wtsapi32, kernel32),
    built into one shared library that Mono finds through the agent's dllmap.
-   Input and blocking calls write what they were asked to do to stderr and report success;
+   Input and blocking calls write what they were asked to do to stderr (or MIREVIO_WIN32_LOG) and report success;
    the desktop calls report the signed-in "Default" desktop; GetLongPathName returns the path unchanged. */
 #include <stdint.h>
 #include <stdio.h>
@@ -13,7 +13,14 @@ typedef struct { int32_t x, y; uint32_t data, flags, time; uintptr_t extra; } Mo
 typedef struct { uint16_t key, scan; uint32_t flags, time; uintptr_t extra; } Keyboard;
 typedef struct { uint32_t type; union { Mouse mouse; Keyboard keyboard; } data; } Input;
 
-static void say(const char *text) { fputs(text, stderr); fputc('\n', stderr); fflush(stderr); }
+/* Each call's line goes to stderr, or to the file MIREVIO_WIN32_LOG names. */
+static void say(const char *text)
+{
+    const char *name = getenv("MIREVIO_WIN32_LOG");
+    FILE *log = name && *name ? fopen(name, "a") : NULL;
+    fprintf(log ? log : stderr, "%s\n", text);
+    if (log) fclose(log); else fflush(stderr);
+}
 
 uint32_t SendInput(uint32_t count, Input *inputs, int32_t size)
 {
