@@ -49,6 +49,7 @@ public sealed class SpeedTests : IClassFixture<ControlServer>
     }
 }
 
+[Collection("data folder")]
 public sealed class PreferenceTests : IDisposable
 {
     private readonly string data = SupportDesktop.DataDirectory;

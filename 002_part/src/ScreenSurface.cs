@@ -58,6 +58,9 @@ internal static partial class SupportDesktop
             Invalidate();
         }
 
+        // Arrows and Tab go to the remote PC rather than moving the focus.
+        protected override bool IsInputKey(Keys keyData) { return true; }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
