@@ -138,6 +138,38 @@ internal static partial class SupportDesktop
         return d != null && d.TryGetValue(key, out value) && value is IEnumerable && !(value is string) ? ((IEnumerable)value).Cast<object>().ToArray() : new object[0];
     }
 
+    // The setup wizard's install step: the agent's folder copied for this user or all users, then the enrolment written.
+    internal static string Install(Dictionary<string, object> config, Action<int, string> progress, bool shared)
+    {
+        string source = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        string folder = shared ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MireVio Agent")
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "MireVio Agent");
+        string[] files = Directory.GetFiles(source, "*", SearchOption.AllDirectories);
+        for (int index = 0; index < files.Length; index++)
+        {
+            string target = Path.Combine(folder, files[index].Substring(source.Length + 1));
+            progress(index * 90 / files.Length, "Copying " + Path.GetFileName(target) + "...");
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(files[index], target, true);
+        }
+        progress(95, "Saving the support registration...");
+        Directory.CreateDirectory(DataDirectory);
+        JavaScriptSerializer serializer = new JavaScriptSerializer();
+        File.WriteAllText(Path.Combine(DataDirectory, "config.json"), serializer.Serialize(config));
+        string identity = Path.Combine(DataDirectory, "identity.json");
+        bool enrolled = false;
+        try { enrolled = Field(ReadFile(identity), "endpoint") == Field(config, "endpoint"); } catch (IOException) { } catch (ArgumentException) { }
+        if (!enrolled) File.WriteAllText(identity, serializer.Serialize(new { id = Guid.NewGuid().ToString("D"), endpoint = Field(config, "endpoint") }));
+        progress(100, "Installed.");
+        return folder;
+    }
+
+    // The setup wizard's optional permissions, for the identity the install step enrolled.
+    internal static void SaveAccess(bool unattended, bool files, string folder)
+    {
+        FileAccessPolicy.Apply(DataDirectory, ReadFile(Path.Combine(DataDirectory, "identity.json")), unattended, files, folder);
+    }
+
     // The client side of one support session, started by the agent with the request the server handed it.
     private static int Support(Dictionary<string, object> request)
     {
@@ -178,6 +210,12 @@ internal static partial class SupportDesktop
         if (args.Length == 2 && args[0] == "--viewer")
         {
             Application.Run(new ViewerWindow(ReadFile(args[1])));
+            return 0;
+        }
+        if (args.Length == 2 && args[0] == "--setup")
+        {
+            Dictionary<string, object> settings = ReadFile(args[1]);
+            Application.Run(new AgentInstallWizard(settings, (progress, shared) => Install(settings, progress, shared), SaveAccess));
             return 0;
         }
         if (args.Length == 2 && args[0] == "--support") return Support(ReadFile(args[1]));
