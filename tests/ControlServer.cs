@@ -10,12 +10,18 @@ public sealed class ControlServer : IDisposable
     private readonly Process node;
     public readonly string Endpoint;
 
-    public ControlServer()
+    public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    public ControlServer()
+    {
+        int port = FreePort();
         Endpoint = "http://127.0.0.1:" + port;
         string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "stubs", "server", "server.mjs"));
         node = Process.Start(new ProcessStartInfo("node", "\"" + script + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });

@@ -17,11 +17,7 @@ public sealed class SessionClientTests : IDisposable
 
     public SessionClientTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        endpoint = "http://127.0.0.1:" + port;
+        endpoint = "http://127.0.0.1:" + ControlServer.FreePort();
         listener.Prefixes.Add(endpoint + "/");
         listener.Start();
     }
