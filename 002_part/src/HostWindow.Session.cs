@@ -31,15 +31,16 @@ static partial class SupportDesktop
                     Dictionary<string, object> document = await api.Document(path, null, life.Token);
                     string state = Field(document, "state");
                     if (state == "ended" || state == "declined") { Close(); return; }
-                    if (Number(document, "settingsRevision", 0) != settingsRevision) { settingsRevision = Number(document, "settingsRevision", 0); ApplySettings(Map(document, "settings")); }
-                    if (blocked && Flag(Map(document, "settings"), "blockInput")) blockUntil = Now + 5000;
+                    Dictionary<string, object> settings = Map(document, "settings"), preview = Map(document, "preview");
+                    if (Number(document, "settingsRevision", 0) != settingsRevision) { settingsRevision = Number(document, "settingsRevision", 0); ApplySettings(settings); }
+                    if (blocked && Flag(settings, "blockInput")) blockUntil = Now + 5000;
                     await Report();
                     await SendFrame();
                     if (control) await ApplyInput();
                     await ShowChat(Number(document, "chatOpen", 0));
                     await StartFileJob();
                     List<object> shapes = Items(document, "annotations").ToList();
-                    if (Map(document, "preview").Count > 0) shapes.Add(Map(document, "preview"));
+                    if (preview.Count > 0) shapes.Add(preview);
                     overlay.UpdateShapes(bounds, shapes, json.Serialize(shapes).GetHashCode());
                     lastContact = Now;
                     await Task.Delay(150, life.Token);
