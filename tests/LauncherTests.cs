@@ -45,7 +45,7 @@ public sealed class LauncherTests : IDisposable
     public void StandardStartRecordsTheStartInTheUsersData()
     {
         string log = Path.Combine(home, "MireVio", "Logs", "starts.log");
-        Launch(() => File.Exists(log));
+        Launch(() => File.Exists(log) && File.ReadAllText(log).Contains(Environment.NewLine));
         Assert.Contains("version=1.41.0 mode=Standard install=" + install, File.ReadAllText(log));
     }
 
