@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -91,5 +92,42 @@ public sealed class PreferenceTests : IDisposable
         Assert.False(SupportDesktop.UnattendedEnabled);
         Assert.False(File.Exists(FileAccessPolicy.PolicyPath(data)));
         Assert.Null(SupportDesktop.ApprovedFileRoot());
+    }
+}
+
+// The tray: MireVio.Agent.exe with no arguments, on a data folder enrolled with the test's server.
+[Collection("data folder")]
+public sealed class TrayTests : IClassFixture<ControlServer>, IDisposable
+{
+    private const string Device = "6f1c2a4e-8d3b-4c1f-9a7e-2b5d8c9e0f11";
+    private readonly ControlServer server;
+    private readonly string data = SupportDesktop.DataDirectory;
+
+    public TrayTests(ControlServer server) { this.server = server; }
+
+    public void Dispose()
+    {
+        foreach (string name in new[] { "config.json", "identity.json", "attended-paused" }) File.Delete(Path.Combine(data, name));
+    }
+
+    [Fact]
+    public async Task TrayRunsTheAgentWhoseSessionTheClientSideDeclinesWhileRequestsArePaused()
+    {
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "config.json"), "{\"endpoint\":\"" + server.Endpoint + "\"}");
+        File.WriteAllText(Path.Combine(data, "identity.json"), "{\"id\":\"" + Device + "\",\"endpoint\":\"" + server.Endpoint + "\"}");
+        File.WriteAllText(SupportDesktop.AttendedPausePath, "paused");
+        using (var viewer = new SupportDesktop.SessionClient(server.Endpoint, true, ""))
+        using (Process tray = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MireVio.Agent.exe") + "\"") { UseShellExecute = false }))
+        {
+            try
+            {
+                Dictionary<string, object> request = await viewer.Document("/sessions", new { device = Device, mode = "control", technician = "Ann Tech" }, CancellationToken.None);
+                string path = SupportDesktop.SessionPath(SupportDesktop.Field(request, "session"));
+                viewer.SetToken(SupportDesktop.Field(await viewer.Document(path + "/viewer", new { ticket = request["ticket"] }, CancellationToken.None), "token"));
+                await SupportSessionTests.Until(() => viewer.Document(path, null, CancellationToken.None), d => SupportDesktop.Field(d, "state") == "declined");
+            }
+            finally { if (!tray.HasExited) tray.Kill(); }
+        }
     }
 }

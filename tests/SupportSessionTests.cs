@@ -54,7 +54,7 @@ public sealed class SupportSessionTests : IClassFixture<ControlServer>, IDisposa
         return session;
     }
 
-    private static async Task<Dictionary<string, object>> Until(Func<Task<Dictionary<string, object>>> read, Func<Dictionary<string, object>, bool> done)
+    internal static async Task<Dictionary<string, object>> Until(Func<Task<Dictionary<string, object>>> read, Func<Dictionary<string, object>, bool> done)
     {
         for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(30); await Task.Delay(200))
         {
