@@ -127,7 +127,7 @@ public sealed class TrayTests : IClassFixture<ControlServer>, IDisposable
                 viewer.SetToken(SupportDesktop.Field(await viewer.Document(path + "/viewer", new { ticket = request["ticket"] }, CancellationToken.None), "token"));
                 await SupportSessionTests.Until(() => viewer.Document(path, null, CancellationToken.None), d => SupportDesktop.Field(d, "state") == "declined");
             }
-            finally { if (!tray.HasExited) tray.Kill(); }
+            finally { if (!tray.HasExited) tray.Kill(); } // the agent program ends when its output to the tray closes
         }
     }
 }
