@@ -58,8 +58,9 @@ public sealed class ViewerTests : IClassFixture<ControlServer>
                 return true;
             });
             Dictionary<string, object> chat = await SupportSessionTests.Until(() => client.Document(path + "/chat", null, CancellationToken.None), d => SupportDesktop.Items(d, "messages").Length > 0);
-            Assert.Equal("Ann Tech", SupportDesktop.Field((Dictionary<string, object>)SupportDesktop.Items(chat, "messages")[0], "name"));
-            Assert.Equal("Please restart the printer.", SupportDesktop.Field((Dictionary<string, object>)SupportDesktop.Items(chat, "messages")[0], "text"));
+            var sent = (Dictionary<string, object>)SupportDesktop.Items(chat, "messages")[0];
+            Assert.Equal("Ann Tech", SupportDesktop.Field(sent, "name"));
+            Assert.Equal("Please restart the printer.", SupportDesktop.Field(sent, "text"));
 
             onWindow(() => { All(window).OfType<Button>().Single(button => button.Text == "End session").PerformClick(); return true; });
             Assert.True(viewer.Join(20000));
