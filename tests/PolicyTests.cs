@@ -18,6 +18,7 @@ public sealed class PolicyTests
             Assert.Equal("Choose an existing local folder, not a drive root or network share.", Record.Exception(() => FileAccessPolicy.ValidateRoot(Path.Combine(temp, "missing"))).Message);
             Assert.Equal("Choose a specific support folder rather than the entire user profile.", Record.Exception(() => FileAccessPolicy.ValidateRoot(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile))).Message);
             Assert.Equal("Agent configuration and Windows folders cannot be shared as a file workspace.", Record.Exception(() => FileAccessPolicy.ValidateRoot(agentData)).Message);
+            Assert.Equal("Agent configuration and Windows folders cannot be shared as a file workspace.", Record.Exception(() => FileAccessPolicy.ValidateRoot(Path.GetDirectoryName(SupportDesktop.DataDirectory))).Message);
             Assert.Equal("Linked and cloud-placeholder folders are not supported.", Record.Exception(() => FileAccessPolicy.ValidateRoot(Path.Combine(temp, "link"))).Message);
             Assert.Equal(Path.Combine(temp, "real"), FileAccessPolicy.ValidateRoot(Path.Combine(temp, "real") + "/"));
         }

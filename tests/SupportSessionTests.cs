@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Xunit;
 
 // A support session end to end: the agent's client side (--support) against the control server stand-in,
@@ -36,10 +38,11 @@ public sealed class SupportSessionTests : IClassFixture<ControlServer>, IDisposa
         public SupportDesktop.SessionClient Viewer;
         public string Path;
         public Process Client;
+        public Task Host;
     }
 
     // What the agent does when a heartbeat hands it a session: write the request and start the client side.
-    private async Task<Session> Start(string mode, bool unattended)
+    private async Task<Session> Start(string mode, bool unattended, bool inProcess = false)
     {
         var serializer = new JavaScriptSerializer();
         var console = new SupportDesktop.SessionClient(server.Endpoint, true, "");
@@ -49,7 +52,9 @@ public sealed class SupportSessionTests : IClassFixture<ControlServer>, IDisposa
         File.WriteAllText(file, serializer.Serialize(new { endpoint = server.Endpoint, lab = true, session = support["session"], token = support["token"], technician = "Ann Tech", mode, unattended, parent = Process.GetCurrentProcess().Id }));
         var start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MireVio.Agent.exe") + "\" --support \"" + file + "\"") { UseShellExecute = false };
         start.EnvironmentVariables["MIREVIO_WIN32_LOG"] = inputLog;
-        var session = new Session { Viewer = new SupportDesktop.SessionClient(server.Endpoint, true, ""), Path = SupportDesktop.SessionPath(SupportDesktop.Field(request, "session")), Client = Process.Start(start) };
+        var session = new Session { Viewer = new SupportDesktop.SessionClient(server.Endpoint, true, ""), Path = SupportDesktop.SessionPath(SupportDesktop.Field(request, "session")) };
+        if (inProcess) session.Host = WindowsThread.Run(() => SupportDesktop.Main(new[] { "--support", file }));
+        else session.Client = Process.Start(start);
         session.Viewer.SetToken(SupportDesktop.Field(await session.Viewer.Document(session.Path + "/viewer", new { ticket = request["ticket"] }, CancellationToken.None), "token"));
         return session;
     }
@@ -97,6 +102,29 @@ public sealed class SupportSessionTests : IClassFixture<ControlServer>, IDisposa
         Assert.True(session.Client.WaitForExit(20000));
         Assert.Equal(0, session.Client.ExitCode);
         Assert.False(File.Exists(Path.Combine(data, "active-support.json")));
+    }
+
+    // An attended session asks the client first; its folder choice for the file workspace must not hold up the sharing.
+    [Fact]
+    public async Task AttendedSessionGoesOnWhileTheClientChoosesTheFolder()
+    {
+        Session session = await Start("control", false, true);
+        Func<string, Form> window = title => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == title);
+        Action<string, string> press = (title, text) => { Form form = window(title); form.Invoke(new Action(() => ViewerTests.All(form).OfType<Button>().First(button => button.Text == text).PerformClick())); };
+        await Until(() => Task.FromResult<Dictionary<string, object>>(null), d => window("MireVio - Remote support request") != null);
+        press("MireVio - Remote support request", "Yes");
+        await Until(() => State(session), d => SupportDesktop.Field(d, "state") == "active" && SupportDesktop.Number(d, "protocol") == 2);
+
+        await session.Viewer.Send(session.Path + "/files", new { action = "open" }, CancellationToken.None);
+        await Until(() => Task.FromResult<Dictionary<string, object>>(null), d => window("Browse For Folder") != null);
+        await session.Viewer.Send(session.Path + "/settings", new { monitor = "all" }, CancellationToken.None);
+        try { await Until(() => State(session), d => SupportDesktop.Field(SupportDesktop.Map(d, "host"), "selectedMonitor") == "all"); }
+        finally { press("Browse For Folder", "Cancel"); }
+        Dictionary<string, object> job = await Until(() => session.Viewer.Document(session.Path + "/files", null, CancellationToken.None), d => SupportDesktop.Field(d, "state") != "pending");
+        Assert.Equal("The client did not choose a folder.", SupportDesktop.Field(SupportDesktop.Map(job, "result"), "error"));
+
+        await session.Viewer.Send(session.Path + "/end", new { }, CancellationToken.None);
+        Assert.True(session.Host.Wait(20000));
     }
 
     [Theory]

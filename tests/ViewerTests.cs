@@ -11,13 +11,14 @@ using System.Windows.Forms;
 using Xunit;
 
 // The technician's viewer (MireVio.Agent.exe --viewer FILE) on a session the console created, with the test as the client side.
+[Collection("data folder")]
 public sealed class ViewerTests : IClassFixture<ControlServer>
 {
     private readonly ControlServer server;
 
     public ViewerTests(ControlServer server) { this.server = server; }
 
-    private static IEnumerable<Control> All(Control parent)
+    internal static IEnumerable<Control> All(Control parent)
     {
         return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
     }
@@ -32,9 +33,7 @@ public sealed class ViewerTests : IClassFixture<ControlServer>
             File.WriteAllText(file, new JavaScriptSerializer().Serialize(request));
             client.SetToken(SupportDesktop.Field(SupportDesktop.Map(await client.Document("/agent/heartbeat", new { id = "viewer-test" }, CancellationToken.None), "support"), "token"));
             string path = SupportDesktop.SessionPath(SupportDesktop.Field(request, "session"));
-            var viewer = new Thread(() => SupportDesktop.Main(new[] { "--viewer", file }));
-            viewer.SetApartmentState(ApartmentState.STA);
-            viewer.Start();
+            Task viewer = WindowsThread.Run(() => SupportDesktop.Main(new[] { "--viewer", file }));
 
             await client.Send(path + "/accept", new { }, CancellationToken.None);
             await client.Send(path + "/host", new { protocol = 2, drawingTools = 2, files = 1, monitors = new[] { new { name = "Display 1" } }, selectedMonitor = "primary", blockAllowed = true }, CancellationToken.None);
@@ -46,7 +45,7 @@ public sealed class ViewerTests : IClassFixture<ControlServer>
             }
             Form window = null;
             Func<Func<bool>, bool> onWindow = read => window != null && window.IsHandleCreated && (bool)window.Invoke(read);
-            await SupportSessionTests.Until(() => Task.FromResult<Dictionary<string, object>>(null), d => (window = Application.OpenForms.Cast<Form>().FirstOrDefault()) != null
+            await SupportSessionTests.Until(() => Task.FromResult<Dictionary<string, object>>(null), d => (window = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text.StartsWith("MireVio Remote Support"))) != null
                 && onWindow(() => All(window).OfType<SupportDesktop.ScreenSurface>().Single().Frame?.Width == 64 && All(window).Any(control => control is Label && control.Text == "Connected. Display: primary")));
             Assert.Equal("This viewer ticket is not valid or was already used.", (await Record.ExceptionAsync(() => client.Send(path + "/viewer", new { ticket = request["ticket"] }, CancellationToken.None))).Message);
 
@@ -63,7 +62,7 @@ public sealed class ViewerTests : IClassFixture<ControlServer>
             Assert.Equal("Please restart the printer.", SupportDesktop.Field(sent, "text"));
 
             onWindow(() => { All(window).OfType<Button>().Single(button => button.Text == "End session").PerformClick(); return true; });
-            Assert.True(viewer.Join(20000));
+            Assert.True(viewer.Wait(20000));
             Assert.Equal("ended", SupportDesktop.Field(await client.Document(path, null, CancellationToken.None), "state"));
         }
         File.Delete(file);

@@ -101,8 +101,10 @@ internal static class AgentDeviceInfo
         catch (Exception) { }
         try
         {
-            foreach (ManagementObject system in new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem").Get())
-                tiles["RAM"] = string.Format("{0:N1} GB", Convert.ToDouble(system["TotalPhysicalMemory"]) / 1073741824);
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
+            using (ManagementObjectCollection systems = searcher.Get())
+                foreach (ManagementObject system in systems)
+                    tiles["RAM"] = string.Format("{0:N1} GB", Convert.ToDouble(system["TotalPhysicalMemory"]) / 1073741824);
         }
         catch (Exception) { }
         return tiles;

@@ -283,7 +283,8 @@ internal sealed class AgentStatusWindow : Form {
       foreach (var row in rows) network.Rows.Add(row.Key, row.Value);
       foreach (string name in new[] { "IPv6", "IPv4", "DEFAULT GATEWAY" }) Tile(name, AddressRows(rows, name == "DEFAULT GATEWAY" ? "Default gateway" : name));
       Tile("PC NAME", Environment.MachineName);
-      Tile("SIGNED-IN USER", WindowsIdentity.GetCurrent().Name);
+      string signedIn; using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) signedIn = identity.Name;
+      Tile("SIGNED-IN USER", signedIn);
       Tile("SYSTEM DISK", SystemDisk());
       foreach (var setting in device) Tile(setting.Key, setting.Value);
       Tile("DEVICE MAKE / MODEL", model);
@@ -291,7 +292,7 @@ internal sealed class AgentStatusWindow : Form {
       foreach (var live in AgentLiveInfo.Usage()) Tile(live.Key, live.Value);
       user.Rows.Clear();
       user.Rows.Add("PC name", Environment.MachineName);
-      user.Rows.Add("Signed-in user", WindowsIdentity.GetCurrent().Name);
+      user.Rows.Add("Signed-in user", signedIn);
       user.Rows.Add("System disk free space", SystemDisk());
     } finally { if (!IsDisposed) refresh.Enabled = true; }
   }

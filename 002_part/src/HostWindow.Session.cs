@@ -177,6 +177,7 @@ static partial class SupportDesktop
         // Runs beside the session loop, so that the folder dialog does not hold it up.
         private async Task RunFileJob(string id, Dictionary<string, object> job)
         {
+            await Task.Yield();
             object answer;
             try
             {

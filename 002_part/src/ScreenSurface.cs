@@ -113,7 +113,7 @@ internal static partial class SupportDesktop
                     else if (kind == "circle") graphics.DrawEllipse(pen, area);
                     else if (kind == "arrow")
                     {
-                        pen.CustomEndCap = new AdjustableArrowCap(4f, 5f);
+                        using (AdjustableArrowCap cap = new AdjustableArrowCap(4f, 5f)) pen.CustomEndCap = cap;
                         graphics.DrawLine(pen, start, end);
                     }
                 }

@@ -155,10 +155,14 @@ internal static partial class SupportDesktop {
 
         private async void FileDoubleClicked(object sender, DataGridViewCellEventArgs e) {
             if (fileBusy || e.RowIndex < 0 || e.RowIndex >= fileList.Rows.Count) return;
-            DataGridViewRow row = fileList.Rows[e.RowIndex];
-            if ((int)(row.Cells["folder"].Value ?? 0) != 1) return;
-            remoteFolder.Text = Convert.ToString(row.Cells["path"].Value, System.Globalization.CultureInfo.InvariantCulture);
-            await ListFiles();
+            fileBusy = true;
+            try {
+                DataGridViewRow row = fileList.Rows[e.RowIndex];
+                if ((int)(row.Cells["folder"].Value ?? 0) != 1) return;
+                remoteFolder.Text = Convert.ToString(row.Cells["path"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                await ListFiles();
+            } catch (Exception ex) { fileStatus.Text = ex.Message; }
+            finally { fileBusy = false; }
         }
     }
 }

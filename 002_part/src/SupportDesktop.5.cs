@@ -166,7 +166,7 @@ internal static partial class SupportDesktop
             }
             try
             {
-                var data = await FileJob(new Dictionary<string, string> { { "operation", operation }, { "path", remoteFolder.Text }, { "name", name }, { "destination", destination } });
+                var data = await FileJob(new Dictionary<string, string> { { "operation", operation == "rename" ? "move" : operation }, { "path", RemotePath(name) }, { "name", name }, { "destination", operation == "rename" ? RemotePath(destination) : destination } });
                 await ListFiles();
                 fileStatus.Text = "Done: " + Field(data, "operation");
             }

@@ -48,7 +48,7 @@ internal static class FileAccessPolicy
             Environment.GetFolderPath(Environment.SpecialFolder.Windows),
         };
         foreach (string item in protectedRoots)
-            if (!string.IsNullOrEmpty(item) && (string.Equals(root, item, StringComparison.OrdinalIgnoreCase) || root.StartsWith(item + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+            if (!string.IsNullOrEmpty(item) && (string.Equals(root, item, StringComparison.OrdinalIgnoreCase) || root.StartsWith(item + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || item.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 throw new IOException("Agent configuration and Windows folders cannot be shared as a file workspace.");
         return root;
     }
