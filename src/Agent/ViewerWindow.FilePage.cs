@@ -129,18 +129,18 @@ internal static partial class SupportDesktop
             await FileJob(new { operation, path = item["name"], destination });
             await ListFiles();
         }
-        private void fq(object s, EventArgs e)
+        private void CloseViewer(object s, EventArgs e)
         {
             Close();
         }
 
-        private void fr(object s, EventArgs e)
+        private void ToggleMaximized(object s, EventArgs e)
         {
             WindowState = WindowState == FormWindowState.Maximized
                 ? FormWindowState.Normal : FormWindowState.Maximized;
         }
 
-        private void ft(object s, EventArgs e)
+        private void ShowFiles(object s, EventArgs e)
         {
             if (filesWindow == null)
             {
@@ -151,30 +151,30 @@ internal static partial class SupportDesktop
             }
             filesWindow.Show(this); filesWindow.BringToFront();
         }
-        private async void fv(object s, EventArgs e)
+        private async void SendNotesToChat(object s, EventArgs e)
         {
             if (sendChat.Text != "Send" || string.IsNullOrWhiteSpace(notes.Text)) return;
             try { await QueueInput(new Dictionary<string, object> { { "action", "chat" }, { "text", notes.Text.Trim() } }); notes.Clear(); } catch (Exception ex) { screen.Status = ex.Message; }
         }
 
-        private async void fw(object s, EventArgs e)
+        private async void ToggleDrawingMode(object s, EventArgs e)
         {
             try { await Change(new Dictionary<string, object> { { "drawingMode", !modern } }); } catch (Exception ex) { screen.Status = ex.Message; }
         }
 
-        private async void fz(object s, EventArgs e)
+        private async void ResetDrawing(object s, EventArgs e)
         {
             if (!modern || drawStart.HasValue) return;
             screen.SetPreview(null); nextStep = 1;
             try { await CancelDrawing(); } catch (Exception x) { screen.Status = x.Message; }
         }
 
-        private void ga(object s, KeyEventArgs e)
+        private void MessageKeyDown(object s, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; sendChat.PerformClick(); }
         }
 
-        private void gc(object s, EventArgs e)
+        private void ExportNotes(object s, EventArgs e)
         {
             using (var dialog = new SaveFileDialog { Filter = "Text file|*.txt", FileName = "MireVio-support-notes.txt" })
             {
@@ -183,18 +183,18 @@ internal static partial class SupportDesktop
             }
         }
 
-        private void ge(object s, MouseEventArgs e)
+        private void ScreenMouseMove(object s, MouseEventArgs e)
         {
             if (active && modern && drawStart.HasValue) { screen.SetPreview(Shape(drawStart.Value, e.Location)); return; }
             if (active && modern && tool.SelectedIndex == 0 && input.Checked && screen.FrameBounds.Contains(e.Location)) latestMove = e.Location;
         }
 
-        private async void gf(object s, MouseEventArgs e)
+        private async void StartDrawing(object s, MouseEventArgs e)
         {
             if (active && modern && tool.SelectedIndex > 0 && e.Button == MouseButtons.Left) drawStart = e.Location;
         }
 
-        private async void gj(object s, KeyPressEventArgs e)
+        private async void ScreenKeyPress(object s, KeyPressEventArgs e)
         {
             if (!active || (modern && tool.SelectedIndex > 0)) return;
             if (e.KeyChar >= 32)
@@ -202,7 +202,7 @@ internal static partial class SupportDesktop
                 catch (Exception exception) { screen.Status = exception.Message; }
         }
 
-        private async void gn(object s, EventArgs e)
+        private async void AddNote(object s, EventArgs e)
         {
             if (active && modern)
             {
@@ -217,9 +217,9 @@ internal static partial class SupportDesktop
             }
         }
 
-        private void go(object s, EventArgs e) { bool enabled = input.Checked; hints.SetToolTip(screen, enabled ? "The client sees your pointer and annotations." : "Pointer hidden; click Control this screen to take the mouse. Press Ctrl+Alt+End to release."); }
+        private void ShowInputHint(object s, EventArgs e) { hints.SetToolTip(screen, input.Checked ? "The client sees your pointer and annotations." : "Pointer hidden; click Control this screen to take the mouse. Press Ctrl+Alt+End to release."); }
 
-        private void gr(object s, FormClosedEventArgs e)
+        private void ViewerClosed(object s, FormClosedEventArgs e)
         {
             life.Cancel();
             pointerTimer.Stop(); pointerTimer.Dispose();
