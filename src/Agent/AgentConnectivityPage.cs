@@ -93,13 +93,13 @@ internal sealed class AgentConnectivityPage : TabPage
         stopRow.Controls.Add(cancel); cancel.Click += (s, e) => { if (running != null) running.Cancel(); };
         FlowLayoutPanel speedOptions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
             Padding = new Padding(8) };
-        LinkLabel meteredPolicy = new LinkLabel { Text = "IP data: ipapi.is", AutoSize = true,
+        LinkLabel ipapiLink = new LinkLabel { Text = "IP data: ipapi.is", AutoSize = true,
             Padding = new Padding(4) };
-        meteredPolicy.LinkClicked += (s, e) => Process.Start(new ProcessStartInfo("https://ipapi.is/") { UseShellExecute = true });
+        ipapiLink.LinkClicked += (s, e) => Process.Start(new ProcessStartInfo("https://ipapi.is/") { UseShellExecute = true });
         size.Items.AddRange(new object[] { "Quick: 10 MiB down / 2 MiB up",
             "Standard: 100 MiB down / 25 MiB up", "Extended: 250 MiB down / 50 MiB up" });
         size.SelectedIndex = 1; speedOptions.Controls.Add(size); speedOptions.Controls.Add(metadata);
-        speedOptions.Controls.Add(meteredPolicy);
+        speedOptions.Controls.Add(ipapiLink);
         Label notice = new Label { Text = "Speed payload sizes are shown above (plus overhead). Cloudflare measures speed; optional ipapi.is lookup detects ISP/approximate location. Both providers see your public IP when used. Nothing runs automatically.", AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(8), MaximumSize = new Size(850, 0) };
         Resize += (s, e) => notice.MaximumSize = new Size(Math.Max(240, ClientSize.Width - 24), 0);
         AddSpeedTile("LATENCY", latencyValue); AddSpeedTile("DOWNLOAD", downloadValue); AddSpeedTile("UPLOAD", uploadValue);

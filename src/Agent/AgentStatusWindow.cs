@@ -191,8 +191,8 @@ internal sealed class AgentStatusWindow : Form {
   private static void ReflowTiles(FlowLayoutPanel panel) {
     int spacing = Math.Max(10, (int)(10 * SupportTheme.Dpi(panel) / 96F));
     int available = Math.Max(200, panel.ClientSize.Width - panel.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
-    bool operatingSystem = panel.Controls.Count == 4 && Convert.ToString(panel.Controls[0].Tag) == "IPv6";
-    if (operatingSystem) {
+    bool addressTiles = panel.Controls.Count == 4 && Convert.ToString(panel.Controls[0].Tag) == "IPv6";
+    if (addressTiles) {
       int ipCardWidth = Math.Max(260, (int)(280 * SupportTheme.Dpi(panel) / 96F));
       foreach (Control card in panel.Controls) foreach (Control child in card.Controls) {
         Label label = child as Label;

@@ -12,7 +12,7 @@ internal static partial class SupportDesktop
 {
     private sealed partial class ViewerWindow : Form
     {
-        private async void List(object sender, DataGridViewCellEventArgs e)
+        private async void OpenFolder(object sender, DataGridViewCellEventArgs e)
         {
             if (fileBusy || e.RowIndex < 0 || !active) return;
             var row = fileList.Rows[e.RowIndex];

@@ -71,7 +71,7 @@ internal static partial class SupportDesktop
             add("Move...", () => FileOp("move"));
             add("Recycle...", () => FileOp("delete"));
             add("Close workspace", () => FileClose());
-            fileList.CellDoubleClick += List;
+            fileList.CellDoubleClick += OpenFolder;
             var cancel = new Button { Text = "Cancel upload", Dock = DockStyle.Bottom, AutoSize = true }; cancel.Click += (s, e) => { cancelUpload = true; fileStatus.Text = "Cancelling after the current chunk; completed files remain in the workspace."; };
             page.Controls.Add(fileList); page.Controls.Add(fileStatus); page.Controls.Add(cancel); page.Controls.Add(fileButtons); page.Controls.Add(topControls);
             return page;

@@ -90,7 +90,7 @@ static partial class SupportDesktop
             if (modern) await SendButton(e.Button, false, e.Location);
         }
 
-        async void MouseClick(object sender, MouseEventArgs e)
+        async void ScreenMouseClick(object sender, MouseEventArgs e)
         {
             if (modern || e.Button != MouseButtons.Left || !screen.FrameBounds.Contains(e.Location)) return;
             var p = Coordinates(e.Location);

@@ -130,7 +130,7 @@ internal static partial class SupportDesktop {
             };
             screen.MouseDown += MouseDownDrawing;
             screen.MouseUp += MouseUpDrawing;
-            screen.MouseClick += MouseClick;
+            screen.MouseClick += ScreenMouseClick;
             screen.MouseWheel += wheel;
             screen.KeyPress += keyPress;
             screen.KeyDown += keyDown;
