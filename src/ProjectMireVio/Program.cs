@@ -97,7 +97,7 @@ namespace ProjectMireVio
                 string logsRoot = Path.Combine(dataRoot, "Logs");
                 Directory.CreateDirectory(logsRoot);
                 string path = Path.Combine(logsRoot, "startup-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log");
-                File.WriteAllText(path, "Project MireVio 1.41.0" + Environment.NewLine + "Runtime: " + (runtimeRoot ?? "not initialised") + Environment.NewLine + "Time: " + DateTime.Now.ToString("o") + Environment.NewLine + Environment.NewLine + ex.ToString());
+                File.WriteAllText(path, "Project MireVio " + ProductVersion + Environment.NewLine + "Runtime: " + (runtimeRoot ?? "not initialised") + Environment.NewLine + "Time: " + DateTime.Now.ToString("o") + Environment.NewLine + Environment.NewLine + ex.ToString());
                 return path;
             }
             catch
